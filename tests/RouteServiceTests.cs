@@ -4,12 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using Xunit;
 
-public class RouteServiceTests
+public class RouteServiceTests : IDisposable
 {
     private const string Magic = "SELVORIA-ROUTES/1";
+    private readonly List<MIB_IPFORWARD_ROW2> _defaultRoutes = new List<MIB_IPFORWARD_ROW2>();
 
     [Theory]
     [InlineData("Unsupported route-service protocol.", "ROUTES/0", "REMOVE")]
@@ -27,6 +29,48 @@ public class RouteServiceTests
     [Fact]
     public void RemoveWithNothingRecordedRemovesNothing()
     {
+        Assert.Equal(new[] { "OK", "Removed 0 bypass routes." }, Send(Magic, "REMOVE"));
+    }
+
+    [Fact]
+    public void ApplyRoutesThroughLowestMetricGatewayAndReplacesEarlierApply()
+    {
+        AddDefaultRoute(7, "10.0.0.1", 50);
+        AddDefaultRoute(8, "192.168.1.1", 10);
+        AddDefaultRoute(9, "fe80::1", 5);
+        string[] defaults = Table();
+
+        Assert.Equal(
+            new[] { "OK", "Applied 4 bypass routes (0 already existed; 0 skipped, no gateway)." },
+            Send(Magic, "APPLY", "4", "203.0.113.0/24", "198.51.100.0/25", "192.0.2.10/32", "2001:db8::/32"));
+        Assert.Equal(
+            defaults.Concat(new[]
+            {
+                "8 203.0.113.0/24 192.168.1.1",
+                "8 198.51.100.0/25 192.168.1.1",
+                "8 192.0.2.10/32 192.168.1.1",
+                "9 2001:db8::/32 fe80::1"
+            }).OrderBy(r => r),
+            Table().OrderBy(r => r));
+
+        Assert.Equal(
+            new[] { "OK", "Applied 2 bypass routes (1 already existed; 0 skipped, no gateway)." },
+            Send(Magic, "APPLY", "3", "203.0.113.0/24", "100.64.0.0/10", "0.0.0.0/0"));
+        Assert.Equal(
+            defaults.Concat(new[] { "8 203.0.113.0/24 192.168.1.1", "8 100.64.0.0/10 192.168.1.1" }).OrderBy(r => r),
+            Table().OrderBy(r => r));
+
+        Assert.Equal(new[] { "OK", "Removed 2 bypass routes." }, Send(Magic, "REMOVE"));
+        Assert.Equal(defaults.OrderBy(r => r), Table().OrderBy(r => r));
+    }
+
+    [Fact]
+    public void ApplyWithoutDefaultRoutesSkipsEveryPrefix()
+    {
+        Assert.Equal(
+            new[] { "OK", "Applied 0 bypass routes (0 already existed; 3 skipped, no gateway)." },
+            Send(Magic, "APPLY", "3", "203.0.113.0/24", "192.0.2.0/24", "2001:db8::/32"));
+        Assert.Empty(Table());
         Assert.Equal(new[] { "OK", "Removed 0 bypass routes." }, Send(Magic, "REMOVE"));
     }
 
@@ -51,6 +95,15 @@ public class RouteServiceTests
         }
     }
 
+    public void Dispose()
+    {
+        foreach (MIB_IPFORWARD_ROW2 route in _defaultRoutes)
+        {
+            MIB_IPFORWARD_ROW2 row = route;
+            NativeMethods.DeleteIpForwardEntry2(ref row);
+        }
+    }
+
     private static bool Holds(KeyValuePair<byte[], int> prefix, byte[] address)
     {
         for (int bit = 0; bit < prefix.Value; bit++)
@@ -62,6 +115,42 @@ public class RouteServiceTests
             }
         }
         return true;
+    }
+
+    private void AddDefaultRoute(uint ifIndex, string nextHop, uint metric)
+    {
+        IPAddress address = IPAddress.Parse(nextHop);
+        string convert = address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? "SockAddrInet4" : "SockAddrInet6";
+        MIB_IPFORWARD_ROW2 row = new MIB_IPFORWARD_ROW2();
+        NativeMethods.InitializeIpForwardEntry(ref row);
+        row.InterfaceIndex = ifIndex;
+        row.DestPrefix = Call<SOCKADDR_INET>(convert, convert == "SockAddrInet4" ? IPAddress.Any : IPAddress.IPv6Any);
+        row.NextHop = Call<SOCKADDR_INET>(convert, address);
+        row.Metric = metric;
+        Assert.Equal(0u, NativeMethods.CreateIpForwardEntry2(ref row));
+        _defaultRoutes.Add(row);
+    }
+
+    private static string[] Table()
+    {
+        IntPtr table;
+        Assert.Equal(0u, NativeMethods.GetIpForwardTable2(0, out table));
+        try
+        {
+            List<string> rows = new List<string>();
+            for (int i = 0; i < Marshal.ReadInt32(table); i++)
+            {
+                MIB_IPFORWARD_ROW2 row = (MIB_IPFORWARD_ROW2)Marshal.PtrToStructure(
+                    new IntPtr(table.ToInt64() + 8 + i * Marshal.SizeOf(typeof(MIB_IPFORWARD_ROW2))), typeof(MIB_IPFORWARD_ROW2));
+                rows.Add(row.InterfaceIndex + " " + Call<string>("SockAddrToString", row.DestPrefix) + "/" + row.DestPrefixLength
+                    + " " + Call<string>("SockAddrToString", row.NextHop));
+            }
+            return rows.ToArray();
+        }
+        finally
+        {
+            NativeMethods.FreeMibTable(table);
+        }
     }
 
     private static string[] Send(params string[] lines)
