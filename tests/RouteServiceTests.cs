@@ -120,11 +120,12 @@ public class RouteServiceTests : IDisposable
     private void AddDefaultRoute(uint ifIndex, string nextHop, uint metric)
     {
         IPAddress address = IPAddress.Parse(nextHop);
-        string convert = address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? "SockAddrInet4" : "SockAddrInet6";
+        bool ipv4 = address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork;
+        string convert = ipv4 ? "SockAddrInet4" : "SockAddrInet6";
         MIB_IPFORWARD_ROW2 row = new MIB_IPFORWARD_ROW2();
         NativeMethods.InitializeIpForwardEntry(ref row);
         row.InterfaceIndex = ifIndex;
-        row.DestPrefix = Call<SOCKADDR_INET>(convert, convert == "SockAddrInet4" ? IPAddress.Any : IPAddress.IPv6Any);
+        row.DestPrefix = Call<SOCKADDR_INET>(convert, ipv4 ? IPAddress.Any : IPAddress.IPv6Any);
         row.NextHop = Call<SOCKADDR_INET>(convert, address);
         row.Metric = metric;
         Assert.Equal(0u, NativeMethods.CreateIpForwardEntry2(ref row));
@@ -138,7 +139,8 @@ public class RouteServiceTests : IDisposable
         try
         {
             List<string> rows = new List<string>();
-            for (int i = 0; i < Marshal.ReadInt32(table); i++)
+            int count = Marshal.ReadInt32(table);
+            for (int i = 0; i < count; i++)
             {
                 MIB_IPFORWARD_ROW2 row = (MIB_IPFORWARD_ROW2)Marshal.PtrToStructure(
                     new IntPtr(table.ToInt64() + 8 + i * Marshal.SizeOf(typeof(MIB_IPFORWARD_ROW2))), typeof(MIB_IPFORWARD_ROW2));
