@@ -56,7 +56,6 @@ _Static_assert(sizeof(SOCKADDR_INET) == 28 && sizeof(MIB_IPFORWARD_ROW2) == 104 
     "Windows x64 layouts");
 
 #define AF_INET 2
-#define AF_INET6 23
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_OBJECT_ALREADY_EXISTS 5010
 #define ERROR_NOT_FOUND 1168
