@@ -91,14 +91,13 @@ internal static class Program
 
     private static int UninstallService()
     {
-        if (!ServiceExists(ServiceName))
+        if (ServiceExists(ServiceName))
         {
-            return 0;
+            StopServiceIfNeeded();
+            RunScAllowingMissing("delete", ServiceName);
+            WaitForServiceDeleted(ServiceName, TimeSpan.FromSeconds(15));
         }
 
-        StopServiceIfNeeded();
-        RunScAllowingMissing("delete", ServiceName);
-        WaitForServiceDeleted(ServiceName, TimeSpan.FromSeconds(15));
         RemoveTapDriver(AppDomain.CurrentDomain.BaseDirectory);
         DeleteShortcuts();
         DeleteNativeProductRegistry();
@@ -283,7 +282,10 @@ internal static class Program
         var everyone = new System.Security.Principal.SecurityIdentifier(
             System.Security.Principal.WellKnownSidType.WorldSid,
             null);
-        GrantDirectoryModify(Path.Combine(appDirectory, "FlowTCP", "Config"), everyone);
+        var localSystem = new System.Security.Principal.SecurityIdentifier(
+            System.Security.Principal.WellKnownSidType.LocalSystemSid,
+            null);
+        GrantDirectoryModify(Path.Combine(appDirectory, "FlowTCP", "Config"), localSystem);
         GrantFileModify(Path.Combine(appDirectory, "FlowVPNIPSec.pbk"), everyone);
         GrantFileModify(Path.Combine(appDirectory, "FlowVPNpptp.pbk"), everyone);
     }
