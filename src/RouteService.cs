@@ -385,7 +385,7 @@ internal sealed class RouteService : ServiceBase
 
     private static string ProtectIpv6(IPAddress endpoint)
     {
-        string pinned = endpoint == null
+        string blockedAddresses = endpoint == null
             ? "::/1,8000::/1"
             : string.Join(",", ComplementOfIpv6Host(endpoint));
 
@@ -410,12 +410,12 @@ internal sealed class RouteService : ServiceBase
             rule.Profiles = 0x7fffffff;
             rule.InterfaceTypes = "All";
             rule.Enabled = true;
-            rule.RemoteAddresses = pinned;
+            rule.RemoteAddresses = blockedAddresses;
             policy.Rules.Add(rule);
         }
         else
         {
-            rule.RemoteAddresses = pinned;
+            rule.RemoteAddresses = blockedAddresses;
             rule.Enabled = true;
         }
 
